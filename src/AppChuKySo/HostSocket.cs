@@ -26,6 +26,7 @@ namespace AppChuKySo
         private bool cheDoDebug;
         private string port;
         private string cooikesTaiFile;
+        private string[] danhSachOriginChoPhep;
 
         public delegate void ThongBaoClient(string text);
         public event ThongBaoClient thongBaoHeDieuHanh;
@@ -46,6 +47,7 @@ namespace AppChuKySo
             port = portConfig;
             string cookieConfig = (ConfigurationManager.AppSettings["cooikesTaiFile"] ?? "").ToString();
             cooikesTaiFile = string.IsNullOrWhiteSpace(cookieConfig) ? "sidHrNgoaiHeThong=SESSION_ID_PLACEHOLDER" : cookieConfig;
+            danhSachOriginChoPhep = (ConfigurationManager.AppSettings["originChoPhep"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(o => o.Trim()).ToArray();
         }
 
         public async void start()
@@ -78,6 +80,12 @@ namespace AppChuKySo
             WriteToFile("---------------Chờ client-------------", false);
             if (!context.Request.IsWebSocketRequest)
                 return;
+            if (!danhSachOriginChoPhep.Contains(context.Request.Headers["Origin"], StringComparer.OrdinalIgnoreCase))
+            {
+                context.Response.StatusCode = 403;
+                context.Response.Close();
+                return;
+            }
 
             WebSocket webSocket = (await context.AcceptWebSocketAsync(null)).WebSocket;
             WriteToFile("---------------Có kết nối client mới-------------", false);
@@ -89,8 +97,13 @@ namespace AppChuKySo
                 {
                     WriteToFile("---------------Nhận dữ liệu nhận từ client-------------", false);
                     ArraySegment<byte> message = new ArraySegment<byte>(new byte[8192]);
-                    WebSocketReceiveResult result = await webSocket.ReceiveAsync(message, CancellationToken.None);
-                    stream.Write(message.Array, message.Offset, result.Count);
+                    WebSocketReceiveResult result;
+                    do
+                    {
+                        result = await webSocket.ReceiveAsync(message, CancellationToken.None);
+                        stream.Write(message.Array, message.Offset, result.Count);
+                    }
+                    while (!result.EndOfMessage);
                     List<RequestClientChuKy> danhSachYeuCau = JsonConvert.DeserializeObject<List<RequestClientChuKy>>(Encoding.UTF8.GetString(stream.ToArray()));
                     WriteToFile("---------------Nhận dữ liệu nhận từ client thành công-------------", false);
                     if (danhSachYeuCau != null && danhSachYeuCau.Count() > 0)
@@ -116,13 +129,13 @@ namespace AppChuKySo
                                     WriteToFile("---------------Đợi client báo đã sẵn sàng thành công-------------", false);
                                     WriteToFile("---------------Lấy file pdf ký-------------", false);
                                     client.Headers.Add(HttpRequestHeader.Cookie, cooikesTaiFile);
-                                    client.DownloadFile(item.duongDanFile, sourcePDF);
+                                    client.DownloadFile(diaChiWeb(item.duongDanFile), sourcePDF);
                                     WriteToFile("---------------Lấy file pdf ký thành cong-------------", false);
                                     WriteToFile("---------------Lấy img ký-------------", false);
                                     if (!string.IsNullOrWhiteSpace(item.passImg))
                                     {
                                         pathFileImg = Path.Combine(pathProject, "pathFileChuKy.png");
-                                        client.DownloadFile(item.passImg, pathFileImg);
+                                        client.DownloadFile(diaChiWeb(item.passImg), pathFileImg);
                                     }
                                     WriteToFile("---------------Lấy img ký thành cong-------------", false);
                                     WriteToFile("---------------Add usb token vào pdf-------------", false);
@@ -189,6 +202,16 @@ namespace AppChuKySo
             WriteToFile("---------------Đóng kết nối client-------------", false);
             WriteToFile("", false);
             WriteToFile("", false);
+        }
+
+        private Uri diaChiWeb(string diaChi)
+        {
+            Uri uri = new Uri(diaChi);
+            if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps)
+            {
+                throw new ArgumentException(string.Format("Chỉ tải file qua http hoặc https: {0}", diaChi));
+            }
+            return uri;
         }
 
         private X509Certificate2Collection GetDanhSachUSBSo()
