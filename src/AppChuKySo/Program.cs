@@ -12,11 +12,11 @@ namespace AppChuKySo
         [STAThread]
         static void Main()
         {
-            bool isAppRunning = false;
+            bool isFirstInstance;
             string mutexId = System.Reflection.Assembly.GetExecutingAssembly().GetType().GUID.ToString();
-            using (new Mutex(false, mutexId, out isAppRunning))
+            using (new Mutex(false, mutexId, out isFirstInstance))
             {
-                if (!isAppRunning)
+                if (!isFirstInstance)
                     return;
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
