@@ -109,11 +109,11 @@ namespace AppChuKySo
         /// </summary>
         private void DisplayStatusMessage(string text)
         {
-            _hiddenWindow.Dispatcher.Invoke((Action)(() =>
+            _hiddenWindow.Dispatcher.Invoke(() =>
             {
                 _notifyIcon.BalloonTipText = text;
                 _notifyIcon.ShowBalloonTip(3000);
-            }));
+            });
 
         }
 
@@ -130,7 +130,7 @@ namespace AppChuKySo
             if (_aboutView == null)
             {
                 _aboutView = new AboutView();
-                _aboutView.Closing += (arg_1, arg_2) =>
+                _aboutView.Closing += (sender, e) =>
                 {
                     _aboutView = null;
                 };
