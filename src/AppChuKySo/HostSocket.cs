@@ -41,11 +41,10 @@ namespace AppChuKySo
                 Directory.CreateDirectory(pathProject);
             }
             runHost = true;
-            string debug = (ConfigurationManager.AppSettings["debug"] ?? "").ToString();
+            string debug = ConfigurationManager.AppSettings["debug"] ?? "";
             cheDoDebug = debug.ToLower() == "true";
-            string portConfig = (ConfigurationManager.AppSettings["port"] ?? "9095").ToString();
-            port = portConfig;
-            string cookieConfig = (ConfigurationManager.AppSettings["cooikesTaiFile"] ?? "").ToString();
+            port = ConfigurationManager.AppSettings["port"] ?? "9095";
+            string cookieConfig = ConfigurationManager.AppSettings["cooikesTaiFile"] ?? "";
             cooikesTaiFile = string.IsNullOrWhiteSpace(cookieConfig) ? "sidHrNgoaiHeThong=SESSION_ID_PLACEHOLDER" : cookieConfig;
             danhSachOriginChoPhep = (ConfigurationManager.AppSettings["originChoPhep"] ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(o => o.Trim()).ToArray();
         }
@@ -337,9 +336,9 @@ namespace AppChuKySo
             appearance.Layer2Font.Color = iTextSharp.text.BaseColor.RED;
         }
 
-        private void WriteToFile(string Message, bool? lunGhi = false)
+        private void WriteToFile(string Message, bool? luonGhi = false)
         {
-            if (!cheDoDebug && lunGhi != true)
+            if (!cheDoDebug && luonGhi != true)
             {
                 return;
             }
